@@ -19,7 +19,6 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
     using Fensanix.Foundation.Data.Sbo.Providers;
     using Fensanix.Foundation.Data.Sbo.Utilities;
     using Fensanix.Foundation.Diagnostics;
-    using Fensanix.Sbo.Garratec.Data;
     using Fensanix.Sbo.Garratec.Data.BusinessObjects;
     using Fensanix.Sbo.Garratec.Data.Generators.PickListRobot;
     using Fensanix.Sbo.Garratec.Data.Providers;
@@ -624,7 +623,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
                 {
                     outputRow["NEW PLP #"] = outputRow["NEW PLP #"] + "|" + proposalDocEntryString;
                     outputRow["Related Open PL #"] = outputRow["Related Open PL #"] + "|" + pickListDocEntryString;
-                    double? quantityBefore = Convertor.ConvertToDoubleNullable(row["Quantity"]);
+                    double? quantityBefore = Convertor.ConvertToDoubleNullable(outputRow["Quantity"]);
                     outputRow["Quantity"] = (quantityBefore ?? 0) + quantity;
                 }
             }

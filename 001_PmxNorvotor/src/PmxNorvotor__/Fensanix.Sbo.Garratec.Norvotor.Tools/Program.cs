@@ -6,7 +6,6 @@ using Fensanix.Foundation.Data.Sbo.Providers;
 using Fensanix.Foundation.Data.Sbo.Utilities;
 using Fensanix.Foundation.Diagnostics;
 using Fensanix.Foundation.Resources;
-using Fensanix.Foundation.Services;
 using Fensanix.Sbo.Garratec.Data.BusinessObjects.Definitions;
 using Fensanix.Sbo.Garratec.Data.Generators;
 using Fensanix.Sbo.Garratec.Data.Providers;

@@ -2,7 +2,6 @@ using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects;
 using Fensanix.Foundation.Data.Sbo.Providers.Generics;
 using Fensanix.Foundation.Diagnostics;
-using Fensanix.Sbo.Garratec.BusinessObjects;
 using Fensanix.Sbo.Garratec.Norvotor.BusinessObjects;
 using System.Reflection;
 
