@@ -24,8 +24,10 @@ namespace Fensanix.Foundation.Data
         public static int? ConvertToInt32Nullable(object value) =>
             value == null || value is DBNull || value as string == "" ? (int?)null : Convert.ToInt32(value, CultureInfo.InvariantCulture);
 
-        public static double? ConvertToDoubleNullable(object value) =>
-            value == null || value is DBNull || value as string == "" ? (double?)null : Convert.ToDouble(value, CultureInfo.InvariantCulture);
+        public static double? ConvertToDoubleNullable(object value) => ConvertToDoubleNullable(value, CultureInfo.InvariantCulture);
+
+        public static double? ConvertToDoubleNullable(object value, IFormatProvider formatProvider) =>
+            value == null || value is DBNull || value as string == "" ? (double?)null : Convert.ToDouble(value, formatProvider);
     }
 }
 
@@ -124,6 +126,9 @@ namespace Fensanix.Foundation.Data.Sbo
 
         public DbTool DbTool { get; }
 
+        /// <summary>The culture of the database's texts (DBCultureInfo).</summary>
+        public CultureInfo DbCultureInfo => new CultureInfo(ConnectionStringObject["DBCultureInfo"] ?? "");
+
         internal SqliteConnection SqliteConnection { get; private set; }
 
         /// <summary>The database file that CompanyDB names.</summary>
@@ -206,11 +211,12 @@ namespace Fensanix.Foundation.Data.Sbo
                     reader.GetValues(values);
                     rows.Add(values);
                 }
-                // typed columns: the type of the first value that is not NULL
+                // typed columns: the type of the first value that is not NULL, else the declared type's
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
                     var first = rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull));
                     if (first != null) table.Columns[i].DataType = first.GetType();
+                    else if (reader.GetDataTypeName(i).ToUpperInvariant().Contains("CHAR")) table.Columns[i].DataType = typeof(string);
                 }
                 foreach (var values in rows) table.Rows.Add(values);
                 return table;
@@ -329,6 +335,10 @@ namespace Fensanix.Foundation.Data.Sbo.Utilities
                 connection.Execute(batch);
             }
         }
+
+        /// <summary>A column for a select list; the recordset keeps its NULLs.</summary>
+        public static string GetSelectPartsColumnAndIsColumnNull(string table, string column, string alias) =>
+            "\"" + table + "\".\"" + column + "\" AS \"" + alias + "\"";
 
         public static DataSet ConvertRecordsetToDataSet(ILog log, ISboRecordset recordset)
         {

@@ -2,7 +2,6 @@ using Fensanix.Foundation.Data.DbClient;
 using Fensanix.Foundation.Data.SqlClient;
 using Fensanix.Foundation.Data.Sbo.Utilities;
 using Fensanix.Sbo.Garratec.Data;
-using Fensanix.Sbo.Garratec.Data.LookupData;
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;

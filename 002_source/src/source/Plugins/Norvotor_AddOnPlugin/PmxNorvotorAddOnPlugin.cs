@@ -92,7 +92,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin
             catch (Exception ex)
             {
                 s_log.Error(ex);
-                this.AddOn.SetStatusBarMessage("Failed to add/update user permissions: {0}", SboStatusBarMessageTime.Long, SboStatusBarMessageType.Error, ex.Message);
+                this.AddOn.SetStatusBarMessage("Failed to add/update user permissions: {0}", SboStatusBarMessageTime.smt_Long, SboStatusBarMessageType.sbmt_Error, ex.Message);
             }
         }
         #endregion

@@ -688,7 +688,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                         registrationProvider.RemoveRegistrations(location);
 
                         string productsQuery = SboCommands.GetProductsFromStockOrderByName(null, null, location, null, false, null, false, null, null, null, false,
-                            SboCommands.PackagingUnit.Inventory, null, dbConn.DbTool);
+                            Fensanix.Sbo.Garratec.Data.SboCommands.PackagingUnit.Inventory, null, dbConn.DbTool);
                         DataSet getProductsInLocationDataSet = null;
                         using (ISboRecordset getProductInLocationRecordset = SboRecordsetHelper.RunQuery(s_log, productsQuery, dbConn))
                         {
