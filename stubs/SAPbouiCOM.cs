@@ -9,13 +9,14 @@ namespace SAPbouiCOM
 {
     public enum BoMenuType { mt_STRING, mt_POPUP }
 
-    /// <summary>The SAP client: its menus, with the Modules menu (43520) at the top.</summary>
+    /// <summary>The SAP client: its menus, with the Modules (43520) and Data (1280) menus at the top.</summary>
     public class Application
     {
         public Application()
         {
             Menus = new Menus(this, null);
             Menus.Add("43520", "Modules", BoMenuType.mt_POPUP, 0);
+            Menus.Add("1280", "Data", BoMenuType.mt_POPUP, 1);
         }
 
         public Menus Menus { get; }

@@ -400,9 +400,17 @@ namespace Fensanix.Foundation.SboGui.Data
     public class SboDataTables
     {
         private readonly SboForm m_form;
+        private readonly Dictionary<string, SboDataTable> m_tables = new Dictionary<string, SboDataTable>();
 
         internal SboDataTables(SboForm form) { m_form = form; }
 
-        public SboDataTable Add(string uid) => new SboDataTable(m_form, uid);
+        public SboDataTable Add(string uid)
+        {
+            var table = new SboDataTable(m_form, uid);
+            m_tables.Add(uid, table);
+            return table;
+        }
+
+        public SboDataTable Item(string uid) => m_tables[uid];
     }
 }

@@ -18,6 +18,10 @@ namespace Norvotor.Tests
 
         public Company()
         {
+            // Mono's MailMessage leaves an attachment's file open until its finalizer runs, and each robot run
+            // writes the same report file: let an earlier run's file go first.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Folder = Path.Combine(Path.GetTempPath(), "norvotor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Environment.CurrentDirectory = Folder;
