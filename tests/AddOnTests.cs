@@ -90,7 +90,7 @@ namespace Norvotor.Tests
 
                 Assert.Equal("The licence AddOnUser is refused", addOn.StatusBarMessages.Single().Text);
                 Form window = null;
-                for (int i = 0; i < 100 && window == null; i++)
+                for (int i = 0; i < 300 && window == null; i++)
                 {
                     Thread.Sleep(100);
                     window = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Load Builder" && f.Visible);

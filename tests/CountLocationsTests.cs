@@ -221,6 +221,8 @@ namespace Norvotor.Tests
         [Fact]
         public void Ok_RegistersCountedItemsNotInStock_AndTheStockLeftUncounted()
         {
+            m_company.Execute("UPDATE PMX_OSCO SET DefaultQualityStatusCodeCycleCounting = 'COUNTED'");
+            Open();
             Filter();
             Grid.RaiseChooseFromList(0, "ItemCode", "PIPE", "Pipe");
             Grid.RaiseValidate(0, "ItemCode");
@@ -228,7 +230,7 @@ namespace Norvotor.Tests
             Edit(0, "Length", 2.5);
             Assert.True(Ok(0, 1));
 
-            Assert.Equal(new[] { "BEAM L1 S1 RELEASED 60 -60 -", "PIPE L1 S1 RELEASED 0 10 4", "SCREW L1 - RELEASED 100 -100 -" }, Registrations());
+            Assert.Equal(new[] { "BEAM L1 S1 RELEASED 60 -60 -", "PIPE L1 S1 COUNTED 0 10 4", "SCREW L1 - RELEASED 100 -100 -" }, Registrations());
         }
 
         [Fact]
