@@ -104,8 +104,6 @@ namespace Fensanix.Foundation.Data.Sbo
                 .Where(p => withCompanyPassword || !string.Equals(p.Key, "Password", StringComparison.OrdinalIgnoreCase))
                 .Where(p => withDbPassword || !string.Equals(p.Key, "DbPassword", StringComparison.OrdinalIgnoreCase))
                 .Select(p => p.Key + "=" + p.Value));
-
-        public override string ToString() => ToString(true, true);
     }
 
     /// <summary>A connection to the company database.</summary>
