@@ -137,6 +137,7 @@ namespace AddUpdateData
                     RunTableOrViewSqlScript("PMX_MEF_SALES_ORDER_LINES_TO_CLOSE.sql", conn, true);
                     RunTableOrViewSqlScript("PMX_MEF_REPORT_FOR_MAIL.sql", conn, true);
                     RunTableOrViewSqlScript("PMX_MEF_OPEN_ROUTES.sql", conn, true);
+                    RunTableOrViewSqlScript("PMX_MEF_LOAD_BUILDER_DOCUMENTS.sql", conn, true);
                     RunTableOrViewSqlScript("PMX_MEF_ROUTE_LINES_WITH_DETAILS.sql", conn, true);
                     RunTableOrViewSqlScript("PMX_MEF_PICKLISTS_AND_PROPOSALS_WITHOUT_ROUTE.sql", conn, true);
                 }
