@@ -74,6 +74,25 @@ namespace Norvotor.Tests
         }
 
         [Fact]
+        public void MailReport_IsSortedByItemThenCustomer_AndALineWhoseProposalHasNoQuantityStillAddsUp()
+        {
+            using (var company = new Company())
+            using (var mail = new MailServer(company))
+            {
+                AddOrder(company, 2, "2026-12-20", "0, 'ITEMA', 10, 10, '01', 'O'");
+                AddOrder(company, 1, "2026-12-20", "0, 'ITEMB', 10, 10, '01', 'O'", "1, 'ITEMA', 10, 10, '01', 'O'");
+                AddProposal(company, 1, "O", 1, 0, 3);
+                company.Execute("INSERT INTO PMX_PLPH (DocEntry, DocStatus) VALUES (2, 'O'); INSERT INTO PMX_PLPL (DocEntry, LineNum, BaseType, BaseEntry, BaseLine, ItemCode) VALUES (2, 0, '17', 1, 0, 'X')");
+
+                RunRobot();
+
+                var csv = Attachment(mail.Messages().Single()).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(new[] { "1001;Customer 1;ITEMA;3;;;10;", "1002;Customer 2;ITEMA;4;;;10;", "1001;Customer 1;ITEMB;3;|;3;10;" },
+                    csv.Skip(1).Select(line => string.Join(";", line.Split(';').Skip(5))));
+            }
+        }
+
+        [Fact]
         public void ClosingLines_ClosesALineWhileTheOrderStaysOpen_AndTheWholeOrderWhenAllItsLinesAreClosed()
         {
             using (var company = new Company())

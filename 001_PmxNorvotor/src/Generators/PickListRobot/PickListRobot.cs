@@ -300,6 +300,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             string body)
         {
             using (MailMessage message = new MailMessage())
+            using (SmtpClient mailClient = new SmtpClient())
             {
                 message.From = new MailAddress(mailSentFrom);
                 if (!string.IsNullOrEmpty(mailRecipients))
@@ -313,7 +314,6 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
                 message.Subject = subject;
                 message.Body = body;
-                SmtpClient mailClient = new SmtpClient();
                 string filePath = System.IO.Path.Combine(
                     System.IO.Path.GetTempPath(),
                     "PickListRobotReport.csv");
@@ -537,6 +537,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             catch (Exception ex)
             {
                 s_log.Error("Error on closing sales order: " + soDocEntry, ex);
+                throw;
             }
         }
 
@@ -553,6 +554,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             catch (Exception ex)
             {
                 s_log.Error("Error on updating sales order: " + soDocEntry, ex);
+                throw;
             }
         }
 
@@ -564,10 +566,10 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             }
         }
 
-        private List<int> GetSalesOrdersForCreatingProposalsByQuery(string query)
+        private List<int> GetSalesOrdersForCreatingProposalsByQuery(string query, SboConnection connection)
         {
             List<int> listOfSalesOrders = new List<int>();
-            using (ISboRecordset rs = SboRecordsetHelper.RunQuery(s_log, query, this.Connection))
+            using (ISboRecordset rs = SboRecordsetHelper.RunQuery(s_log, query, connection))
             {
                 while (!rs.EoF)
                 {
@@ -579,9 +581,9 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             return listOfSalesOrders;
         }
 
-        private DataTable GetReportForMailByQuery(string query)
+        private DataTable GetReportForMailByQuery(string query, SboConnection connection)
         {
-            using (ISboRecordset rs = SboRecordsetHelper.RunQuery(s_log, query, this.Connection))
+            using (ISboRecordset rs = SboRecordsetHelper.RunQuery(s_log, query, connection))
             {
                 if (!rs.EoF)
                 {
@@ -624,7 +626,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
                     outputRow["NEW PLP #"] = outputRow["NEW PLP #"] + "|" + proposalDocEntryString;
                     outputRow["Related Open PL #"] = outputRow["Related Open PL #"] + "|" + pickListDocEntryString;
                     double? quantityBefore = Convertor.ConvertToDoubleNullable(outputRow["Quantity"]);
-                    outputRow["Quantity"] = (quantityBefore ?? 0) + quantity;
+                    outputRow["Quantity"] = (quantityBefore ?? 0) + (quantity ?? 0);
                 }
             }
 
@@ -679,12 +681,12 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
             // InCaseOfOpenedTransaction: open a new company object so this part will not be in the same transaction!
             string orderByClause = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_VSO");
-            string query = SboCommands.GetSalesOrdersForCreatingProposals(viewSalesOrdersForProposals, this.Connection.DbTool) + " order by " + orderByClause;
+            string query = SboCommands.GetSalesOrdersForCreatingProposals(viewSalesOrdersForProposals, this.Connection.DbTool) + (string.IsNullOrEmpty(orderByClause) ? "" : " order by " + orderByClause);
 
             PmxDbConnectionMgr.GI.SetConnectionSource(this.Connection.ConnectionStringObject.ToString(true, false));
             using (SboConnection conn = PmxDbConnectionMgr.GI.GetOpenSboConnection())
             {
-                listOfSalesOrders = this.GetSalesOrdersForCreatingProposalsByQuery(query);
+                listOfSalesOrders = this.GetSalesOrdersForCreatingProposalsByQuery(query, conn);
             }
 
             return listOfSalesOrders;
@@ -698,7 +700,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             PmxDbConnectionMgr.GI.SetConnectionSource(this.Connection.ConnectionStringObject.ToString(true, false));
             using (SboConnection conn = PmxDbConnectionMgr.GI.GetOpenSboConnection())
             {
-                var temp = this.GetReportForMailByQuery(reportForMailView);
+                var temp = this.GetReportForMailByQuery(reportForMailView, conn);
 
                 table = this.GetReportForMailByDataTable(temp);
             }

@@ -33,7 +33,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor
             qb
                 .Append(SELECT_ALL)
                 .Append(FROM).Append(viewName)
-                .Append(ORDER_BY).Append("'Item #'").Append(", ").Append("'Customer Name'");
+                .Append(ORDER_BY).Append(qb.AsIdentifier("Item #")).Append(", ").Append(qb.AsIdentifier("Customer Name"));
 
             return qb.ToString();
         }
