@@ -454,7 +454,8 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                 }
                 catch (Exception ex)
                 {
-                    s_log.Error("", ex);
+                    s_log.Error(ex.Message, ex);
+                    this.Parent.SetStatusBarMessage(ex.Message, SboStatusBarMessageTime.smt_Long, SboStatusBarMessageType.sbmt_Error);
                 }
             }
         }
@@ -1045,7 +1046,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                 {
                     this.m_dtCount.Rows[this.m_dtCount.Rows.Count - 1]["TotalCountedInventoryQuantity"] = oldInventoryQuantity.Value;
                 }
-                if (oldQuantity.HasValue || oldInventoryQuantity.Value != 0)
+                if (oldQuantity.HasValue && oldQuantity.Value != 0)
                 {
                     this.m_dtCount.Rows[this.m_dtCount.Rows.Count - 1]["TotalCountedPcs"] = oldQuantity.Value;
                 }
