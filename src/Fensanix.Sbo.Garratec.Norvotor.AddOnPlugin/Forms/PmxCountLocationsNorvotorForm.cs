@@ -28,10 +28,11 @@ using Fensanix.Sbo.Garratec.Data.BusinessObjects;
 using Fensanix.Sbo.Garratec.Data.DataObjects;
 using Fensanix.Sbo.Garratec.Data.Providers;
 using Fensanix.Sbo.Garratec.Gui;
+using Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Definitions;
 
 namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 {
-    [SboForm(SboFormLoadType.PerInstance, "MER_0002", "MER_COUNT_LOCATIONS")]
+    [SboForm(SboFormLoadType.PerInstance, NorvotorFormType.NORVOTOR_COUNT_LOCATIONS, NorvotorMenuUID.COUNT_LOCATIONS)]
     public class PmxCountLocationsNorvotorForm : SboForm
     {
         private SboButton m_btnOk;
@@ -51,7 +52,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
         private SboLinkedButton m_itemToLinkedButton;
 
         private SboUserDataSource m_itemUserDataSource;
-        private SboChooseFromList itemChooseFromList;
+        private SboChooseFromList m_itemCodeChooseFromList;
 
         private SboUserDataSource m_itemToUserDataSource;
         private SboChooseFromList m_itemToChooseFromList;
@@ -133,7 +134,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
         public PmxCountLocationsNorvotorForm(SboAddOn parent, string formUID, SboForm parentForm) : base(parent, formUID, parentForm)
         {
             m_fmtProvGui = base.Parent.Language;
-            m_fmtProvConvertToDouble = ((PmxDbConnection)this.Parent.SboConnection).DbCultureInfo;
+            m_fmtProvConvertToDouble = this.Parent.SboConnection.DbCultureInfo;
         }
 
         public override void Initialize()
@@ -149,7 +150,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 
             #region Item controls
 
-            base.UserDataSources.Add("DS_IG", SboUserDataSourceDataType.dst_INTEGER);
+            base.UserDataSources.Add(Definitions.USER_DATA_SOURCE_ITEM_GROUP_ID, SboUserDataSourceDataType.dst_INTEGER);
             int top = 5;
             m_txtItemCode = base.Controls.Add<SboEditText>(Definitions.TXT_ITEM_CODE_ID);
             m_txtItemCode.Location = new Point(Definitions.TXT_LEFT, top);
@@ -157,8 +158,8 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
             m_txtItemCode.AffectsFormMode = false;
             m_txtItemCode.Enabled = true;
             m_itemUserDataSource = base.UserDataSources.Add(Definitions.DS_ITEM_ID, 50);
-            itemChooseFromList = base.ChooseFromLists.Add(Definitions.CFL_ITEM_ID, SboBusinessObjectType.boitem_masterdata, false);
-            itemChooseFromList.Conditions.Add("InvntItem", SboConditionOperation.co_EQUAL, "Y");
+            m_itemCodeChooseFromList = base.ChooseFromLists.Add(Definitions.CFL_ITEM_ID, SboBusinessObjectType.boitem_masterdata, false);
+            m_itemCodeChooseFromList.Conditions.Add("InvntItem", SboConditionOperation.co_EQUAL, "Y");
             m_txtItemCode.BindToUserDataSource(Definitions.DS_ITEM_ID);
             m_txtItemCode.SetChooseFromList(Definitions.CFL_ITEM_ID, "ItemCode");
             m_txtItemCode.ChooseFromList += m_txtItemCode_ChooseFromList;
@@ -375,19 +376,18 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
             {
                 if (e.BeforeAction)
                 {
-                    SAPbouiCOM.MenuItem MnuItem = null;
-                    MnuItem = this.InternalSboApplicationObject.Menus.Item("1280");
+                    SAPbouiCOM.MenuItem menuItem = this.InternalSboApplicationObject.Menus.Item("1280");
 
                     SboApplicationHelper.AddMenuItem(InternalSboApplicationObject,
-                        MnuItem,
-                        "MER_DUPL_COUNT_ROW",
+                        menuItem,
+                        NorvotorMenuUID.DUPLICATE_COUNT_ROW,
                         LocalizerHelper.GetMessage(this.Parent.ScreenLocalizer, "Garratec.Norvotor.AddOn.CountLocationsForm.DuplicateRow"),
                         SAPbouiCOM.BoMenuType.mt_STRING);
                     m_rightClickRowNumber = e.Row;
                 }
                 else
                 {
-                    this.InternalSboApplicationObject.Menus.RemoveEx("MER_DUPL_COUNT_ROW");
+                    this.InternalSboApplicationObject.Menus.RemoveEx(NorvotorMenuUID.DUPLICATE_COUNT_ROW);
                 }
 
             }
@@ -397,12 +397,12 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
         {
             base.OnAllMenuEvents(e);
 
-            if (e.MenuUID == "MER_DUPL_COUNT_ROW" && e.BeforeAction)
+            if (e.MenuUID == NorvotorMenuUID.DUPLICATE_COUNT_ROW && e.BeforeAction)
             {
                 this.DuplicateRow();
             }
 
-            if (e.MenuUID == "MER_DUPL_COUNT_ROW" && !e.BeforeAction)
+            if (e.MenuUID == NorvotorMenuUID.DUPLICATE_COUNT_ROW && !e.BeforeAction)
             {
                 string itemCode = Convert.ToString(this.m_dtCount.Rows[m_dtCount.Rows.Count - 1]["ItemCode"]);
                 if (!String.IsNullOrEmpty(itemCode))
@@ -697,19 +697,19 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                         }
                         getProductsInLocationDataSet.Locale = CultureInfo.InvariantCulture;
 
-                        foreach (CycleCountInventoryItemInfo table1Row in locationRows[location].Values)
+                        foreach (CycleCountInventoryItemInfo countedItemInfo in locationRows[location].Values)
                         {
                             DataRow[] foundRows = null;
                             if (this.GetNumberOfRows(getProductsInLocationDataSet) > 0)
                             {
                                 StringBuilder s = new StringBuilder();
                                 string op = String.Empty;
-                                s.Append(String.Format("{0}{1}='{2}'", op, "ProductCode", table1Row.ItemCode.Replace("'", "''")));
+                                s.Append(String.Format("{0}{1}='{2}'", op, "ProductCode", countedItemInfo.ItemCode.Replace("'", "''")));
 
                                 op = " AND ";
-                                if (!String.IsNullOrEmpty(table1Row.BatchNumber))
+                                if (!String.IsNullOrEmpty(countedItemInfo.BatchNumber))
                                 {
-                                    s.Append(String.Format("{0}{1}='{2}'", op, "BatchNumber", table1Row.BatchNumber.Replace("'", "''")));
+                                    s.Append(String.Format("{0}{1}='{2}'", op, "BatchNumber", countedItemInfo.BatchNumber.Replace("'", "''")));
                                     op = " AND ";
                                 }
                                 else
@@ -718,9 +718,9 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                     op = " AND ";
                                 }
 
-                                if (!String.IsNullOrEmpty(table1Row.SecondBatchNumber))
+                                if (!String.IsNullOrEmpty(countedItemInfo.SecondBatchNumber))
                                 {
-                                    s.Append(String.Format("{0}{1}='{2}'", op, "BatchNumber2", table1Row.SecondBatchNumber.Replace("'", "''")));
+                                    s.Append(String.Format("{0}{1}='{2}'", op, "BatchNumber2", countedItemInfo.SecondBatchNumber.Replace("'", "''")));
                                     op = " AND ";
                                 }
                                 else
@@ -729,9 +729,9 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                     op = " AND ";
                                 }
 
-                                if (table1Row.BestBeforeDate.HasValue)
+                                if (countedItemInfo.BestBeforeDate.HasValue)
                                 {
-                                    s.Append(String.Format("{0}({1}>=#{2}# AND {1}<#{3}#)", op, "BestBeforeDate", table1Row.BestBeforeDate.Value.ToString("yyyy/MM/dd"), table1Row.BestBeforeDate.Value.AddDays(1).ToString("yyyy/MM/dd")));
+                                    s.Append(String.Format("{0}({1}>=#{2}# AND {1}<#{3}#)", op, "BestBeforeDate", countedItemInfo.BestBeforeDate.Value.ToString("yyyy/MM/dd"), countedItemInfo.BestBeforeDate.Value.AddDays(1).ToString("yyyy/MM/dd")));
                                     op = " AND ";
                                 }
                                 else
@@ -740,9 +740,9 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                     op = " AND ";
                                 }
 
-                                if (!String.IsNullOrEmpty(table1Row.SSCC))
+                                if (!String.IsNullOrEmpty(countedItemInfo.SSCC))
                                 {
-                                    s.Append(String.Format("{0}{1}='{2}'", op, "SSCC", table1Row.SSCC.Replace("'", "''")));
+                                    s.Append(String.Format("{0}{1}='{2}'", op, "SSCC", countedItemInfo.SSCC.Replace("'", "''")));
                                     op = " AND ";
                                 }
                                 else
@@ -756,18 +756,18 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 
                             if (foundRows != null && foundRows.Length > 0)
                             {
-                                double diff = Math.Round(table1Row.Difference, table1Row.ItemInfo.UomDecimals);
+                                double diff = Math.Round(countedItemInfo.Difference, countedItemInfo.ItemInfo.UomDecimals);
                                 double? diffUom2 = null;
-                                if (table1Row.ItemInfo.IsCatchWeightItem)
+                                if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                 {
-                                    diffUom2 = Math.Round(table1Row.DifferenceUom2.Value, table1Row.ItemInfo.Uom2Decimals);
+                                    diffUom2 = Math.Round(countedItemInfo.DifferenceUom2.Value, countedItemInfo.ItemInfo.Uom2Decimals);
                                 }
                                 double currentStock = 0;
                                 double? currentStockUom2 = 0;
                                 foreach (DataRow dr in foundRows)
                                 {
                                     currentStock += Convert.ToDouble(dr["Quantity"]);
-                                    if (table1Row.ItemInfo.IsCatchWeightItem)
+                                    if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                     {
                                         currentStockUom2 += Convert.ToDouble(dr["QuantityUom2"]);
                                     }
@@ -775,10 +775,10 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                 foreach (DataRow dr in foundRows)
                                 {
                                     double currentQty = Convert.ToDouble(dr["Quantity"]);
-                                    double? dnGetProductsInLocationColumn1Row1hoTableQuantityUomInventaire2 = null;
-                                    if (table1Row.ItemInfo.IsCatchWeightItem)
+                                    double? currentQtyUom2 = null;
+                                    if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                     {
-                                        dnGetProductsInLocationColumn1Row1hoTableQuantityUomInventaire2 = Convert.ToDouble(dr["QuantityUom2"]);
+                                        currentQtyUom2 = Convert.ToDouble(dr["QuantityUom2"]);
                                     }
                                     int? logisticUnitIdentKey = Convertor.ConvertToInt32Nullable(dr["LogUnitIdentKey"]);
                                     int? itemTransactionalInfoKey = Convertor.ConvertToInt32Nullable(dr["ItemTransactionalInfoKey"]);
@@ -786,20 +786,20 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                     if (diff >= 0)
                                     {
                                         diff = diff - currentQty;
-                                        if (table1Row.ItemInfo.IsCatchWeightItem)
+                                        if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                         {
-                                            diffUom2 = diffUom2 - dnGetProductsInLocationColumn1Row1hoTableQuantityUomInventaire2;
+                                            diffUom2 = diffUom2 - currentQtyUom2;
                                         }
 
-                                        if ((diff < 0 || (table1Row.ItemInfo.IsCatchWeightItem && diffUom2.Value != 0 && diff == 0)))
+                                        if ((diff < 0 || (countedItemInfo.ItemInfo.IsCatchWeightItem && diffUom2.Value != 0 && diff == 0)))
                                         {
                                             //Write the new count
-                                            CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(table1Row);
+                                            CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(countedItemInfo);
                                             cycleCountInventoryItemInfo.Difference = diff;
                                             cycleCountInventoryItemInfo.LogisticUnitIdentKey = logisticUnitIdentKey;
                                             cycleCountInventoryItemInfo.QualityStatusCode = qualityStatusCode;
                                             cycleCountInventoryItemInfo.CurrentStock = currentStock;
-                                            if (table1Row.ItemInfo.IsCatchWeightItem)
+                                            if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                             {
                                                 cycleCountInventoryItemInfo.DifferenceUom2 = diffUom2;
                                                 cycleCountInventoryItemInfo.CurrentStockUom2 = currentStockUom2;
@@ -809,12 +809,12 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                         }
                                         else if (diff == 0)
                                         {
-                                            CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(table1Row);
+                                            CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(countedItemInfo);
                                             cycleCountInventoryItemInfo.Difference = diff;
                                             cycleCountInventoryItemInfo.LogisticUnitIdentKey = logisticUnitIdentKey;
                                             cycleCountInventoryItemInfo.QualityStatusCode = qualityStatusCode;
                                             cycleCountInventoryItemInfo.CurrentStock = currentStock;
-                                            if (table1Row.ItemInfo.IsCatchWeightItem)
+                                            if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                             {
                                                 cycleCountInventoryItemInfo.CurrentStockUom2 = currentStockUom2;
                                                 cycleCountInventoryItemInfo.DifferenceUom2 = diffUom2;
@@ -825,16 +825,16 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                     }
                                     else
                                     {
-                                        CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(table1Row);
+                                        CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(countedItemInfo);
                                         cycleCountInventoryItemInfo.Difference = -currentQty;
-                                        if (table1Row.ItemInfo.IsCatchWeightItem)
+                                        if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                         {
-                                            cycleCountInventoryItemInfo.DifferenceUom2 = -dnGetProductsInLocationColumn1Row1hoTableQuantityUomInventaire2;
+                                            cycleCountInventoryItemInfo.DifferenceUom2 = -currentQtyUom2;
                                         }
                                         cycleCountInventoryItemInfo.LogisticUnitIdentKey = logisticUnitIdentKey;
                                         cycleCountInventoryItemInfo.QualityStatusCode = qualityStatusCode;
                                         cycleCountInventoryItemInfo.CurrentStock = currentStock;
-                                        if (table1Row.ItemInfo.IsCatchWeightItem)
+                                        if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                         {
                                             cycleCountInventoryItemInfo.CurrentStockUom2 = currentStockUom2;
                                         }
@@ -844,11 +844,11 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                 }
                                 if (diff > 0)
                                 {
-                                    CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(table1Row);
+                                    CycleCountInventoryItemInfo cycleCountInventoryItemInfo = PmxCycleCountProvider.CopyCycleCountInventoryItemInfo(countedItemInfo);
                                     cycleCountInventoryItemInfo.QualityStatusCode = this.m_company.DefaultQualityStatusCodeCycleCounting;
                                     cycleCountInventoryItemInfo.Difference = diff;
                                     cycleCountInventoryItemInfo.CurrentStock = currentStock;
-                                    if (table1Row.ItemInfo.IsCatchWeightItem)
+                                    if (countedItemInfo.ItemInfo.IsCatchWeightItem)
                                     {
                                         cycleCountInventoryItemInfo.CurrentStockUom2 = currentStockUom2;
                                         cycleCountInventoryItemInfo.DifferenceUom2 = diffUom2;
@@ -863,8 +863,8 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                             }
                             else
                             {
-                                table1Row.QualityStatusCode = this.m_company.DefaultQualityStatusCodeCycleCounting;
-                                newInventoryItemInfos.Add(table1Row);
+                                countedItemInfo.QualityStatusCode = this.m_company.DefaultQualityStatusCodeCycleCounting;
+                                newInventoryItemInfos.Add(countedItemInfo);
                             }
                         }
                         if (this.GetNumberOfRows(getProductsInLocationDataSet) > 0)
@@ -873,11 +873,11 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                             {
                                 CycleCountInventoryItemInfo cycleCountInventoryItemInfo = new CycleCountInventoryItemInfo();
                                 cycleCountInventoryItemInfo.Difference = -1 * Convert.ToDouble(dr["Quantity"]);
-                                double? QuantityUom2Verif = Convertor.ConvertToDoubleNullable(dr["QuantityUom2"]);
-                                if (QuantityUom2Verif != null)
+                                double? quantityUom2 = Convertor.ConvertToDoubleNullable(dr["QuantityUom2"]);
+                                if (quantityUom2 != null)
                                 {
-                                    cycleCountInventoryItemInfo.DifferenceUom2 = -QuantityUom2Verif.Value;
-                                    cycleCountInventoryItemInfo.CurrentStockUom2 = QuantityUom2Verif;
+                                    cycleCountInventoryItemInfo.DifferenceUom2 = -quantityUom2.Value;
+                                    cycleCountInventoryItemInfo.CurrentStockUom2 = quantityUom2;
                                 }
                                 cycleCountInventoryItemInfo.LocationCode = Convert.ToString(dr["DefaultLocationCode"]);
                                 cycleCountInventoryItemInfo.ItemCode = Convert.ToString(dr["ProductCode"]);
@@ -1074,7 +1074,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                         queryId = query.InternalKey;
                     }
                     SboFormattedSearchProvider provider = new SboFormattedSearchProvider(connection);
-                    using (SboFormattedSearch fs = provider.GetFormattedSearchIndex("MER_0002",
+                    using (SboFormattedSearch fs = provider.GetFormattedSearchIndex(NorvotorFormType.NORVOTOR_COUNT_LOCATIONS,
                         Definitions.LOCATION_FROM_EDIT_TEXT_ID, null))
                     {
                         if (fs == null)
@@ -1082,7 +1082,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                             using (SboFormattedSearch formattedSearch = provider.GetNewBO())
                             {
                                 formattedSearch.ActionType = SboFormattedSearchAction.AddDefinition;
-                                formattedSearch.FormType = "MER_0002";
+                                formattedSearch.FormType = NorvotorFormType.NORVOTOR_COUNT_LOCATIONS;
                                 formattedSearch.ItemID = Definitions.LOCATION_FROM_EDIT_TEXT_ID;
                                 formattedSearch.UserQueryID = queryId;
 
@@ -1092,14 +1092,14 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                         else
                         {
                             fs.ActionType = SboFormattedSearchAction.AddDefinition;
-                            fs.FormType = "MER_0002";
+                            fs.FormType = NorvotorFormType.NORVOTOR_COUNT_LOCATIONS;
                             fs.ItemID = Definitions.LOCATION_FROM_EDIT_TEXT_ID;
                             fs.UserQueryID = queryId;
                             provider.UpdateBO(fs);
                         }
                     }
 
-                    using (SboFormattedSearch fs = provider.GetFormattedSearchIndex("MER_0002",
+                    using (SboFormattedSearch fs = provider.GetFormattedSearchIndex(NorvotorFormType.NORVOTOR_COUNT_LOCATIONS,
                         Definitions.LOCATION_TO_EDIT_TEXT_ID, null))
                     {
                         if (fs == null)
@@ -1107,7 +1107,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                             using (SboFormattedSearch formattedSearch = provider.GetNewBO())
                             {
                                 formattedSearch.ActionType = SboFormattedSearchAction.AddDefinition;
-                                formattedSearch.FormType = "MER_0002";
+                                formattedSearch.FormType = NorvotorFormType.NORVOTOR_COUNT_LOCATIONS;
                                 formattedSearch.ItemID = Definitions.LOCATION_TO_EDIT_TEXT_ID;
                                 formattedSearch.UserQueryID = queryId;
 
@@ -1117,7 +1117,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                         else
                         {
                             fs.ActionType = SboFormattedSearchAction.AddDefinition;
-                            fs.FormType = "MER_0002";
+                            fs.FormType = NorvotorFormType.NORVOTOR_COUNT_LOCATIONS;
                             fs.ItemID = Definitions.LOCATION_TO_EDIT_TEXT_ID;
                             fs.UserQueryID = queryId;
 
@@ -1236,7 +1236,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 
                     if (setCellFocus)
                     {
-                        ((SAPbouiCOM.Grid)this.m_dgCount.InternalSboGridObject).SetCellFocus(gridRowNumber, m_totalInventoryQuantityIndex - 1);
+                        this.m_dgCount.InternalSboGridObject.SetCellFocus(gridRowNumber, m_totalInventoryQuantityIndex - 1);
                     } 
                 }
                 else
@@ -1274,7 +1274,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 
                     if (setCellFocus)
                     {
-                        ((SAPbouiCOM.Grid)this.m_dgCount.InternalSboGridObject).SetCellFocus(gridRowNumber, m_bundleIndex - 1);
+                        this.m_dgCount.InternalSboGridObject.SetCellFocus(gridRowNumber, m_bundleIndex - 1);
                     }
                 }
             }
@@ -1417,7 +1417,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
         {
             if (m_companyInfo == null)
             {
-                PmxOseCompanyProvider companyProvider = new PmxOseCompanyProvider((PmxDbConnection)base.Parent.SboConnection);
+                PmxOseCompanyProvider companyProvider = new PmxOseCompanyProvider(base.Parent.SboConnection);
                 this.m_companyInfo = companyProvider.GetCompanyInfo();
             }
             return this.m_companyInfo;
