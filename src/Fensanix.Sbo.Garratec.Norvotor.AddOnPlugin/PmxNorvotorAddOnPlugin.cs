@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading;
 using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.WinGui.Sbo;
+using Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Definitions;
 using Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms;
 using SAPbouiCOM;
 using Fensanix.Foundation.Data.Sbo.Providers;
@@ -83,7 +84,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin
                     this.AddOn.SboConnection.EnlistTransaction(Transaction.Current);
 
                     //norvotor count locations
-                    AddOn.AddUpdateUserPermission("PMX_M_CL", "Norvotor Count locations form", "MER_0002", SboUserPermissionOptions.AuthorizationGranted, "PMX_PR");
+                    AddOn.AddUpdateUserPermission(NorvotorUserPermissionCodes.COUNT_LOCATIONS, "Norvotor Count locations form", NorvotorFormType.NORVOTOR_COUNT_LOCATIONS, SboUserPermissionOptions.AuthorizationGranted, "PMX_PR");
 
                     //complete the scope
                     scope.Complete();
@@ -113,15 +114,15 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin
                             var instance = new NorvotorRoutePlanning();
 
                             //show the user control on a form
-                            var uc = this.AddOn.CreateForm(instance);
+                            var form = this.AddOn.CreateForm(instance);
 
                             //pass additional information to the form
-                            uc.LocalizationKey = "Garratec.Norvotor.AddOn.Menu.Routes";
-                            uc.Text = "Load Builder";
-                            uc.Height = 600;
-                            uc.Width = 1300;
+                            form.LocalizationKey = "Garratec.Norvotor.AddOn.Menu.Routes";
+                            form.Text = "Load Builder";
+                            form.Height = 600;
+                            form.Width = 1300;
 
-                            System.Windows.Forms.Application.Run(uc);
+                            System.Windows.Forms.Application.Run(form);
                         });
                         thread.SetApartmentState(ApartmentState.STA);
                         thread.Start(m_formHelper);
@@ -148,42 +149,40 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin
             //first add sub menus from the base
             base.AddMenuItems(application, rootMenuItem, addOnMenuItem);
 
-            MenuItem norvotorrootMenu = null;
-            norvotorrootMenu = SboApplicationHelper.AddMenuItem(
+            MenuItem norvotorRootMenu = SboApplicationHelper.AddMenuItem(
                 application,
                 rootMenuItem,
                 "PMX_ROOT",
                 LocalizerHelper.GetMessage(this.AddOn.ScreenLocalizer, "Garratec.AddOn.Menu.Root"),
                 BoMenuType.mt_POPUP, false);
-            var resourceFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources\\Fensanix.jpg");
+            var imagePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources\\Fensanix.jpg");
 
 
-            var norvotorroutesmenuitem = SboApplicationHelper.AddMenuItem(
+            var norvotorRoutesMenuItem = SboApplicationHelper.AddMenuItem(
                 application,
-                norvotorrootMenu,
+                norvotorRootMenu,
                 PmxMenuUID.ROUTES,
                 LocalizerHelper.GetMessage(this.AddOn.ScreenLocalizer, "Garratec.Norvotor.AddOn.Menu.RoutePlanning"),
                 BoMenuType.mt_POPUP);
             try
             {
-                norvotorrootMenu.Image = resourceFolder;
+                norvotorRootMenu.Image = imagePath;
             }
             catch (Exception ex)
             {
                 s_log.Error("", ex);
-                s_log.ErrorFormat("Load image failed. Path: '{0}'", resourceFolder);
+                s_log.ErrorFormat("Load image failed. Path: '{0}'", imagePath);
             }
             SboApplicationHelper.AddMenuItem(
                 application,
-                norvotorroutesmenuitem,
+                norvotorRoutesMenuItem,
                 PmxMenuUID.ROUTE_PLANNING,
                 LocalizerHelper.GetMessage(this.AddOn.ScreenLocalizer, "Garratec.Norvotor.AddOn.Menu.RoutePlanning"),
                 BoMenuType.mt_STRING);
 
 
 
-            MenuItem menuItemCycleCount = null;
-            menuItemCycleCount = SboApplicationHelper.AddMenuItem(
+            MenuItem menuItemCycleCount = SboApplicationHelper.AddMenuItem(
                 application,
                 addOnMenuItem,
                 "PMX_0026",
@@ -192,14 +191,14 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin
             SboApplicationHelper.AddMenuItem(
                 application,
                 menuItemCycleCount,
-                "MER_COUNT_LOCATIONS",
+                NorvotorMenuUID.COUNT_LOCATIONS,
                 LocalizerHelper.GetMessage(this.AddOn.ScreenLocalizer, "Garratec.Norvotor.AddOn.Menu.CountLocations"),
                 BoMenuType.mt_STRING);
 
             //NorvotorSales
             var menuItemNorvotorSales = SboApplicationHelper.AddMenuItem(
                 application,
-                norvotorrootMenu,
+                norvotorRootMenu,
                 "PMX_0031",
                 LocalizerHelper.GetMessage(this.AddOn.ScreenLocalizer, "Garratec.AddOn.Menu.Sales"),
                 BoMenuType.mt_POPUP, false);
