@@ -1,7 +1,9 @@
 using System.Linq;
 
 using Fensanix.Foundation.Data.DbClient;
+using Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions;
 using Fensanix.Sbo.Garratec.Norvotor.BusinessObjects;
+using Fensanix.Sbo.Garratec.Norvotor.BusinessObjects.Definitions.Tables;
 
 namespace Fensanix.Sbo.Garratec.Norvotor
 {
@@ -55,7 +57,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor
 
             qb
                 .Append(SELECT).Append("MAX(RobotRunNumber)")
-                .Append(FROM).Append("PMX_M_PRLO");
+                .Append(FROM).Append(PmxPickListRobotLogNorvotorTable.NAME);
             
             return qb.ToString();
         }
@@ -68,7 +70,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor
                 .Append(SELECT_DISTINCT).Append(qb.AsIdentifier("PMX_PLPH", "DocEntry"))
                 .Append(FROM).Append("PMX_PLPH").Append(" JOIN ").Append("PMX_PLPL")
                 .Append(ON).Append(qb.AsIdentifier("PMX_PLPH", "DocEntry")).Append(" = ").Append(qb.AsIdentifier("PMX_PLPL", "DocEntry"))
-                .Append(WHERE).Append(qb.AsIdentifier("PMX_PLPL", "BaseEntry")).Append(" = ").Append(salesOrder).Append(@" AND ").Append(qb.AsIdentifier("PMX_PLPL", "BaseType")).Append(" = ").Append(17).Append(@" AND ").Append(qb.AsIdentifier("PMX_PLPH", "DocStatus")).Append(" != ").Append(qb.AsString('C'))
+                .Append(WHERE).Append(qb.AsIdentifier("PMX_PLPL", "BaseEntry")).Append(" = ").Append(salesOrder).Append(@" AND ").Append(qb.AsIdentifier("PMX_PLPL", "BaseType")).Append(" = ").Append((int)SboLinkDocumentType.Order).Append(@" AND ").Append(qb.AsIdentifier("PMX_PLPH", "DocStatus")).Append(" != ").Append(qb.AsString('C'))
                 .Append("\r\n AND NOT EXISTS (")
                 .Append("\r\n SELECT ").Append("1")
                 .Append(FROM).Append("PMX_PLHE").Append(" JOIN ").Append("PMX_PLLI")
