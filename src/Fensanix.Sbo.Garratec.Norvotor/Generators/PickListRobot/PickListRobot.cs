@@ -22,6 +22,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
     using Fensanix.Sbo.Garratec.Data.BusinessObjects;
     using Fensanix.Sbo.Garratec.Data.Generators.PickListRobot;
     using Fensanix.Sbo.Garratec.Data.Providers;
+    using Fensanix.Sbo.Garratec.Norvotor.BusinessObjects.Definitions;
     using Fensanix.Sbo.Garratec.Norvotor.Providers;
     using SAPbobsCOM;
 
@@ -81,7 +82,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private static readonly ILog s_log = LogProvider.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
 
-        private Action<string> mySetStatusBarMessage;
+        private Action<string> m_setStatusBarMessage;
 
         private DataTable m_tableReportForMailBefore;
         private DataTable m_tableReportForMailAfter;
@@ -104,7 +105,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
         {
             if (setStatusBarMessage != null)
             {
-                mySetStatusBarMessage = setStatusBarMessage;
+                m_setStatusBarMessage = setStatusBarMessage;
             }
 
             this.SetStatusBarMessage("Picklist Robot has been started");
@@ -119,7 +120,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             // Create picklist proposals according to settings
             List<int> listOfSalesOrders;
             this.PerformPickListRobot_GetSalesOrdersForCreatingProposals(parameters, out listOfSalesOrders);
-            RemoveUnnededRowsFromTable(listOfSalesOrders, this.m_tableReportForMailBefore);
+            RemoveUnneededRowsFromTable(listOfSalesOrders, this.m_tableReportForMailBefore);
 
             if (listOfSalesOrders != null)
             {
@@ -127,7 +128,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
             }
 
             this.GetReportForMailRows(parameters, out this.m_tableReportForMailAfter);
-            RemoveUnnededRowsFromTable(listOfSalesOrders, this.m_tableReportForMailAfter);
+            RemoveUnneededRowsFromTable(listOfSalesOrders, this.m_tableReportForMailAfter);
             this.m_runStopDateTime = DateTime.Now;
             this.PerformPickListRobot_SendMail(parameters);
             this.SetStatusBarMessage("Picklist Robot has been finished");
@@ -135,7 +136,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         #endregion
 
-        private static void RemoveUnnededRowsFromTable(List<int> listOfSalesOrders, DataTable table)
+        private static void RemoveUnneededRowsFromTable(List<int> listOfSalesOrders, DataTable table)
         {
             for (int i = table.Rows.Count - 1; i >= 0; i--)
             {
@@ -149,11 +150,11 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private void SetStatusBarMessage(string message)
         {
-            if (mySetStatusBarMessage != null)
+            if (m_setStatusBarMessage != null)
             {
                 try
                 {
-                    mySetStatusBarMessage(message);
+                    m_setStatusBarMessage(message);
                 }
                 catch
                 {
@@ -179,13 +180,12 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private void SendMail(Dictionary<string, PmxParameterValue> parameters)
         {
-            string mailHost = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_MH");
-            string mailRecipients = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_MR");
-            string mailSentFrom = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_MSF");
-            PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_VM");
+            string mailHost = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_MAIL_HOST);
+            string mailRecipients = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_MAIL_RECIPIENTS);
+            string mailSentFrom = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_MAIL_SENT_FROM);
 
-            string mailUsername = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_MUN");
-            string mailPassword = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_MPW");
+            string mailUsername = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_MAIL_USERNAME);
+            string mailPassword = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_MAIL_PASSWORD);
 
             this.SendMail_SetNewPLPsAndQuantities();
 
@@ -251,9 +251,9 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
         {
             foreach (DataRow rowAfter in this.m_tableReportForMailAfter.Rows)
             {
-                int soDocEntryBefore = Convertor.ConvertToInt32(rowAfter["SalesOrderDocEntry"]);
-                int soLineNumBefore = Convertor.ConvertToInt32(rowAfter["SalesOrderLineNum"]);
-                DataRow[] tableBeforeSelection = this.m_tableReportForMailBefore.Select("SalesOrderDocEntry = " + soDocEntryBefore + " AND SalesOrderLineNum = " + soLineNumBefore);
+                int soDocEntry = Convertor.ConvertToInt32(rowAfter["SalesOrderDocEntry"]);
+                int soLineNum = Convertor.ConvertToInt32(rowAfter["SalesOrderLineNum"]);
+                DataRow[] tableBeforeSelection = this.m_tableReportForMailBefore.Select("SalesOrderDocEntry = " + soDocEntry + " AND SalesOrderLineNum = " + soLineNum);
                 DataRow rowBefore = tableBeforeSelection.Length > 0 ? tableBeforeSelection[0] : null;
 
                 if (rowBefore != null)
@@ -370,21 +370,21 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
                     List<int> listOfProposalDocEntriesBefore = this.GetColumnValuesFromQueryResult<int>(query, "DocEntry");
 
                     // Get warehouses from the sales order lines
-                    string query2 = SboCommands.GetWarehousesFromSalesOrderLinesByDocEntry(this.Connection.DbTool, soDocEntry);
-                    List<string> listOfWarehouses = this.GetColumnValuesFromQueryResult<string>(query2, "WhsCode");
-                    foreach (string so in listOfWarehouses)
+                    string warehousesQuery = SboCommands.GetWarehousesFromSalesOrderLinesByDocEntry(this.Connection.DbTool, soDocEntry);
+                    List<string> listOfWarehouses = this.GetColumnValuesFromQueryResult<string>(warehousesQuery, "WhsCode");
+                    foreach (string warehouseCode in listOfWarehouses)
                     {
                         Collection<int> listOfProposalIds = plpProvider.GeneratePickListProposalsForSalesOrders(
                             new Collection<DocumentRef> { new DocumentRef(SboObjectType.Order, soDocEntry) },
-                            so,
+                            warehouseCode,
                             null,
                             null,
                             null);
                         if (listOfProposalIds != null)
                         {
-                            foreach (int listOfProposalId in listOfProposalIds)
+                            foreach (int proposalId in listOfProposalIds)
                             {
-                                this.LogToTable(plrLogProvider, "PMX_PLPH", listOfProposalId, null, "Create Picklist Proposal", PmxDocumentStatus.InProgress);
+                                this.LogToTable(plrLogProvider, "PMX_PLPH", proposalId, null, "Create Picklist Proposal", PmxDocumentStatus.InProgress);
                             }
                         }
                     }
@@ -440,7 +440,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private void CloseSalesOrderLines(Dictionary<string, PmxParameterValue> parameters)
         {
-            string salesOrdersToClose = SboCommands.GetSalesOrdersToClose(PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_VSC"), this.Connection.DbTool);
+            string salesOrdersToClose = SboCommands.GetSalesOrdersToClose(PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_VIEW_SALES_ORDER_LINES_TO_CLOSE), this.Connection.DbTool);
 
             // InCaseOfOpenedTransaction: open a new company object so this part will not be in the same transaction!
             PmxDbConnectionMgr.GI.SetConnectionSource(this.Connection.ConnectionStringObject.ToString(true, false));
@@ -451,7 +451,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
                 Dictionary<int, List<int>> listOfSalesOrders = this.GetSalesOrderDocEntryAndLineNumFromQueryResult(salesOrdersToClose);
                 int soIndex = 0;
-                foreach (KeyValuePair<int, List<int>> listOfSalesOrder in listOfSalesOrders)
+                foreach (KeyValuePair<int, List<int>> salesOrder in listOfSalesOrders)
                 {
                     try
                     {
@@ -460,7 +460,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
                         using (TransactionScope scope = PmxDbConnection.GetNewTransactionScope())
                         {
                             connector.EnlistTransaction(Transaction.Current);
-                            using (PmxSalesOrder so = soProvider.GetBO(listOfSalesOrder.Key))
+                            using (PmxSalesOrder so = soProvider.GetBO(salesOrder.Key))
                             {
                                 if (so != null)
                                 {
@@ -470,11 +470,11 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
                                     {
                                         PmxSalesOrderLine line = so.Lines[i];
                                         bool lineWasClosed = false;
-                                        foreach (var lineNum in listOfSalesOrder.Value)
+                                        foreach (var lineNum in salesOrder.Value)
                                         {
                                             if (line.LineNum == lineNum)
                                             {
-                                                this.LogToTable(plrLogProvider, SboLinkDocumentType.Order, listOfSalesOrder.Key, lineNum, "Close Sales Order Line", PmxDocumentStatus.Closed);
+                                                this.LogToTable(plrLogProvider, SboLinkDocumentType.Order, salesOrder.Key, lineNum, "Close Sales Order Line", PmxDocumentStatus.Closed);
                                                 line.SboObject.LineStatus = BoStatus.bost_Close;
                                                 wasSomethingClosed = true;
                                                 lineWasClosed = true;
@@ -490,7 +490,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
                                     if (allLinesAreClosed)
                                     {
-                                        this.LogToTable(plrLogProvider, SboLinkDocumentType.Order, listOfSalesOrder.Key, null, "Close Sales Order", PmxDocumentStatus.Closed);
+                                        this.LogToTable(plrLogProvider, SboLinkDocumentType.Order, salesOrder.Key, null, "Close Sales Order", PmxDocumentStatus.Closed);
                                         this.SalesOrder_Close(soProvider, so);
                                     }
                                     else if (wasSomethingClosed)
@@ -635,18 +635,17 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private List<T> GetColumnValuesFromQueryResult<T>(string query, string columnName)
         {
-            List<T> listOf = new List<T>();
+            List<T> values = new List<T>();
             using (ISboRecordset rs = SboRecordsetHelper.RunQuery(s_log, query, this.Connection))
             {
                 while (!rs.EoF)
                 {
-                    T bosCardLink = rs.GetTypedValue<T>(columnName);
-                    listOf.Add(bosCardLink);
+                    values.Add(rs.GetTypedValue<T>(columnName));
                     rs.MoveNext();
                 }
             }
 
-            return listOf;
+            return values;
         }
 
         private Dictionary<int, List<int>> GetSalesOrderDocEntryAndLineNumFromQueryResult(string query)
@@ -675,12 +674,12 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private List<int> GetSalesOrdersForCreatingProposals(Dictionary<string, PmxParameterValue> parameters)
         {
-            List<int> listOfSalesOrders = new List<int>();
+            List<int> listOfSalesOrders;
 
-            string viewSalesOrdersForProposals = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_VSP");
+            string viewSalesOrdersForProposals = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_VIEW_SALES_ORDERS_FOR_PROPOSALS);
 
             // InCaseOfOpenedTransaction: open a new company object so this part will not be in the same transaction!
-            string orderByClause = PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_VSO");
+            string orderByClause = PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_VIEW_SALES_ORDERS_FOR_PROPOSALS_ORDER_BY);
             string query = SboCommands.GetSalesOrdersForCreatingProposals(viewSalesOrdersForProposals, this.Connection.DbTool) + (string.IsNullOrEmpty(orderByClause) ? "" : " order by " + orderByClause);
 
             PmxDbConnectionMgr.GI.SetConnectionSource(this.Connection.ConnectionStringObject.ToString(true, false));
@@ -694,15 +693,13 @@ namespace Fensanix.Sbo.Garratec.Norvotor.Generators.PickListRobot
 
         private void GetReportForMailRows(Dictionary<string, PmxParameterValue> parameters, out DataTable table)
         {
-            string reportForMailView = SboCommands.GetReportForMail(PmxParameterValueProvider.GetParameterValue<string>(parameters, "PLRB_VM"), this.Connection.DbTool);
+            string reportForMailView = SboCommands.GetReportForMail(PmxParameterValueProvider.GetParameterValue<string>(parameters, PmxExtensionParameterCodesNorvotor.PICKLIST_ROBOT_VIEW_FOR_MAILS), this.Connection.DbTool);
 
             // InCaseOfOpenedTransaction: open a new company object so this part will not be in the same transaction!
             PmxDbConnectionMgr.GI.SetConnectionSource(this.Connection.ConnectionStringObject.ToString(true, false));
             using (SboConnection conn = PmxDbConnectionMgr.GI.GetOpenSboConnection())
             {
-                var temp = this.GetReportForMailByQuery(reportForMailView, conn);
-
-                table = this.GetReportForMailByDataTable(temp);
+                table = this.GetReportForMailByDataTable(this.GetReportForMailByQuery(reportForMailView, conn));
             }
         }
     }
