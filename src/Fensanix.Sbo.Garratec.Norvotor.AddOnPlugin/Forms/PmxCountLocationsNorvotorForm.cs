@@ -690,17 +690,17 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 
                         string productsQuery = SboCommands.GetProductsFromStockOrderByName(null, null, location, null, false, null, false, null, null, null, false,
                             Fensanix.Sbo.Garratec.Data.SboCommands.PackagingUnit.Inventory, null, dbConn.DbTool);
-                        DataSet getProductsInLocationDataSet = null;
-                        using (ISboRecordset getProductInLocationRecordset = SboRecordsetHelper.RunQuery(s_log, productsQuery, dbConn))
+                        DataSet productsInLocationDataSet = null;
+                        using (ISboRecordset productsInLocationRecordset = SboRecordsetHelper.RunQuery(s_log, productsQuery, dbConn))
                         {
-                            getProductsInLocationDataSet = SboRecordsetHelper.ConvertRecordsetToDataSet(s_log, getProductInLocationRecordset);
+                            productsInLocationDataSet = SboRecordsetHelper.ConvertRecordsetToDataSet(s_log, productsInLocationRecordset);
                         }
-                        getProductsInLocationDataSet.Locale = CultureInfo.InvariantCulture;
+                        productsInLocationDataSet.Locale = CultureInfo.InvariantCulture;
 
                         foreach (CycleCountInventoryItemInfo countedItemInfo in locationRows[location].Values)
                         {
                             DataRow[] foundRows = null;
-                            if (this.GetNumberOfRows(getProductsInLocationDataSet) > 0)
+                            if (this.GetNumberOfRows(productsInLocationDataSet) > 0)
                             {
                                 StringBuilder s = new StringBuilder();
                                 string op = String.Empty;
@@ -751,7 +751,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                     op = " AND ";
                                 }
 
-                                foundRows = getProductsInLocationDataSet.Tables[0].Select(s.ToString());
+                                foundRows = productsInLocationDataSet.Tables[0].Select(s.ToString());
                             }
 
                             if (foundRows != null && foundRows.Length > 0)
@@ -858,7 +858,7 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
 
                                 foreach (DataRow dr in foundRows)
                                 {
-                                    getProductsInLocationDataSet.Tables[0].Rows.Remove(dr);
+                                    productsInLocationDataSet.Tables[0].Rows.Remove(dr);
                                 }
                             }
                             else
@@ -867,9 +867,9 @@ namespace Fensanix.Sbo.Garratec.Norvotor.AddOnPlugin.Forms
                                 newInventoryItemInfos.Add(countedItemInfo);
                             }
                         }
-                        if (this.GetNumberOfRows(getProductsInLocationDataSet) > 0)
+                        if (this.GetNumberOfRows(productsInLocationDataSet) > 0)
                         {
-                            foreach (DataRow dr in getProductsInLocationDataSet.Tables[0].Rows)
+                            foreach (DataRow dr in productsInLocationDataSet.Tables[0].Rows)
                             {
                                 CycleCountInventoryItemInfo cycleCountInventoryItemInfo = new CycleCountInventoryItemInfo();
                                 cycleCountInventoryItemInfo.Difference = -1 * Convert.ToDouble(dr["Quantity"]);
